@@ -41,8 +41,8 @@ namespace RENDANOR.MesSyII.Lib
         public static byte[] Serialize(
             SerialConfiguration configuration)
         {
-            // Any word length other than Eight is sent as 9.
-            int word = (configuration.WordLength == SerialWorldLength.Eight ? 8 : 9);
+            // Any word length other than Bit8 is sent as 9.
+            int word = (configuration.WordLength == SerialWorldLength.Bit8 ? 8 : 9);
 
             // Parity codes: 110 for any other parity value, 111 odd, 101 even.
             int par = 110;
