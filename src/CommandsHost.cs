@@ -62,9 +62,9 @@ namespace RENDANOR.MesSyII.Lib
         {
             List<byte> userData = new List<byte>();
 
-            // Divider for a 25 ns clock: 20 MHz gives 1 / (40 * 25e-9) = 1; the result must be a
-            // whole number that fits in a byte.
-            double f = 1.0 / ((double)(2.0 * frequencyMhz) * 25e-9);
+            // Divider for a 25 ns clock, with the frequency in Hz: 20 MHz gives 1 / (40e6 * 25e-9)
+            // = 1; the result must be a whole number that fits in a byte.
+            double f = 1.0 / ((double)(2.0 * frequencyMhz * 1e6) * 25e-9);
             byte frequencyDiv2 = (byte)f;
             if ((double)frequencyDiv2 != f)
             {

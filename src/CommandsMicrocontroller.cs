@@ -798,7 +798,7 @@ namespace RENDANOR.MesSyII.Lib
 
         public static void ConfigureSerialRepeater(byte controller, byte objectIndex, SerialController serialController, uint options, byte[] expectedData, byte[] mask, byte[] echo)
         {
-            ConfigureSerialRepeater(controller, new SerialRepeater(objectIndex, serialController, expectedData, mask, echo));
+            ConfigureSerialRepeater(controller, new SerialRepeater(objectIndex, serialController, expectedData, mask, echo) { Options = options });
         }
 
         public static void ConfigureSerialRepeater(byte controller, SerialRepeater repeaterObject)
