@@ -31,8 +31,8 @@ public static class Program
                 new CanMessage(CanController.Can1External, false, 0x123, new byte[] { 0x01, 0x02, 0x03 }),
                 new CanMessage(CanController.Can1External, true, 0x18FF0001, new byte[] { 0xAA, 0xBB, 0xCC, 0xDD, 0xEE, 0xFF, 0x00, 0x11 }),
             });
-            CommandsMicrocontroller.ReadCanMessages(controller, CanController.Can1External, 10, out byte overflow,
-                out bool hasTimestamps, out int requested, out int numberMessages, out int remaining, out List<CanMessage> messages);
+            CommandsMicrocontroller.ReadCanMessages(controller, CanController.Can1External, 10, out _, out _, out _, out _, out _,
+                out List<CanMessage> messages);
             foreach (CanMessage m in messages)
             {
                 Console.WriteLine("CAN read: id 0x{0:X}{1}, data {2}, timestamp {3}", m.Id, m.IsExtendedId ? " (extended)" : "",
