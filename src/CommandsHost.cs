@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
@@ -71,11 +72,11 @@ namespace RENDANOR.MesSyII.Lib
                 Error.Throw(Source, "SPI frequency calculation failed.");
             }
             // Delays are sent as steps of 25 ns beyond a base of 100 ns, e.g. 350 ns gives (350 -
-            // 100) / 25 = 10; integer division drops any remainder.
+            // 100) / 25 = 10; the division rounds down, so a delay below the base stays negative.
             delayCsNs -= 100;
             delayWordsNs -= 100;
-            delayCsNs /= 25;
-            delayWordsNs /= 25;
+            delayCsNs = (int)Math.Floor(delayCsNs / 25.0);
+            delayWordsNs = (int)Math.Floor(delayWordsNs / 25.0);
             if ((delayCsNs < 0) || (delayCsNs > 255) || (delayWordsNs < 0) || (delayWordsNs > 255))
             {
                 Error.Throw(Source, "Timing parameters out of range.");

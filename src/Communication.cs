@@ -49,13 +49,12 @@ namespace RENDANOR.MesSyII.Lib
 
             //Establish system connection
             int systemPortStart = 0xC390; //50 064
-            var tcp = new TcpClient();
-            tcp.SendTimeout = timeoutMs;
-            tcp.ReceiveTimeout = timeoutMs;
-            // Port 0xC390 is tried first and 0xC391 only if it fails, so that a single free system
-            // port is enough.
-            if (!tcp.ConnectAsync(sbRioIp, systemPortStart).Wait(timeoutMs) &&
-                !tcp.ConnectAsync(sbRioIp, systemPortStart+1).Wait(timeoutMs))
+            // Port 0xC390 is tried first and 0xC391, on a new client, only if it refuses or times
+            // out, so that a single free system port is enough. The handshake client is closed when
+            // Connect returns or throws.
+            using var tcp = ConnectPort(sbRioIp, systemPortStart, timeoutMs) ??
+                ConnectPort(sbRioIp, systemPortStart+1, timeoutMs);
+            if (tcp == null)
             {
                 Error.Throw(Source, "Failed to open system ports 0x{0:X4}/0x{1:x4}).",
                     systemPortStart,
@@ -127,10 +126,8 @@ namespace RENDANOR.MesSyII.Lib
             }
 
             //Connect to Star-:b FPGA
-            TcpSocket = new TcpClient();
-            TcpSocket.SendTimeout = timeoutMs;
-            TcpSocket.ReceiveTimeout = timeoutMs;
-            if (!TcpSocket.ConnectAsync(sbRioIp, port).Wait(timeoutMs))
+            TcpSocket = ConnectPort(sbRioIp, port, timeoutMs);
+            if (TcpSocket == null)
             {
                 Error.Throw(Source, "TCP connection timeout to {0}:{1}.", sbRioIp, port);
             }
@@ -366,6 +363,32 @@ namespace RENDANOR.MesSyII.Lib
             }
             // The offset is advanced past the source string even when there is no error.
             return (index + labVIEWErrorSourceSize);
+        }
+        /// <summary>
+        /// Open a TCP connection within the timeout
+        /// </summary>
+        /// <param name="ip">Module IP address</param>
+        /// <param name="port">TCP port</param>
+        /// <param name="timeoutMs">Timeout in [ms] for the connection and the stream</param>
+        /// <returns>Connected client, or null (closed) if the port refused or timed out</returns>
+        private static TcpClient ConnectPort(string ip, int port, int timeoutMs)
+        {
+            var tcp = new TcpClient();
+            tcp.SendTimeout = timeoutMs;
+            tcp.ReceiveTimeout = timeoutMs;
+            try
+            {
+                if (tcp.ConnectAsync(ip, port).Wait(timeoutMs))
+                {
+                    return tcp;
+                }
+            }
+            catch (AggregateException)
+            {
+                // Refused: handled like a timeout.
+            }
+            tcp.Close();
+            return null;
         }
         /// <summary>
         /// Check that a field lies within the received data

@@ -79,6 +79,14 @@ namespace Tests
         }
 
         [Fact]
+        public void ConnectFailsWhereNoModuleListens()
+        {
+            // The stand-in is not on this machine's IPv6 loopback, so both system ports refuse.
+            Communication.Disconnect();
+            Fails("Communication: Failed to open system ports 0xC390/0xc391).", () => Communication.Connect("::1", 1000, 5));
+        }
+
+        [Fact]
         public void ConnectFailsOnAnotherCompatibilityLevel()
         {
             Communication.Disconnect();
