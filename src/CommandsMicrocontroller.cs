@@ -835,11 +835,11 @@ namespace RENDANOR.MesSyII.Lib
             if (enableAll)
             {
                 // 0x1F sets one bit for each of the five serial interfaces.
-                enable |= (byte)0x1F;
+                enable |= 0x1F;
             }
             if (disableAll)
             {
-                disable |= (byte)0x1F;
+                disable |= 0x1F;
             }
 
             List<byte> tx = new List<byte>();
@@ -863,14 +863,14 @@ namespace RENDANOR.MesSyII.Lib
 
         public static void SerialSetSchedulerTable(byte controller, SerialController serialController, byte tableIndex, List<SerialSchedulerMessage> messages)
         {
-            int numberBytes = messages.Count;
+            int numberMessages = messages.Count;
             int maxBufferSchedulerTx = 64;
 
             // The check counts messages but the error text says bytes. The count travels in one
             // byte.
-            if (numberBytes > maxBufferSchedulerTx)
+            if (numberMessages > maxBufferSchedulerTx)
             {
-                Error.Throw(Source, "Serial data length is limited to {0} bytes.", numberBytes);
+                Error.Throw(Source, "Serial data length is limited to {0} bytes.", numberMessages);
             }
 
             List<byte> tx = new List<byte>();
@@ -880,7 +880,7 @@ namespace RENDANOR.MesSyII.Lib
 
             tx.Add(0x46);
             tx.Add(SerialBase.GetControllerAndTableIndex(serialController, tableIndex));
-            tx.Add((byte)numberBytes);
+            tx.Add((byte)numberMessages);
 
             foreach (SerialSchedulerMessage message in messages)
             {
