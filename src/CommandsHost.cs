@@ -34,7 +34,6 @@ namespace RENDANOR.MesSyII.Lib
         public static void GetTemperatures(
             out List<Temperature> temperatures)
         {
-            List<byte> userData = new List<byte>();
             byte[] rxUserData;
             Communication.SendReceive("SYS_GetTemperature", out rxUserData);
             // The reply must be exactly 112 bytes; entries are parsed until the end, each being a
@@ -65,9 +64,9 @@ namespace RENDANOR.MesSyII.Lib
 
             // Divider for a 25 ns clock, with the frequency in Hz: 20 MHz gives 1 / (40e6 * 25e-9)
             // = 1; the result must be a whole number that fits in a byte.
-            double f = 1.0 / ((double)(2.0 * frequencyMhz * 1e6) * 25e-9);
+            double f = 1.0 / (2.0 * frequencyMhz * 1e6 * 25e-9);
             byte frequencyDiv2 = (byte)f;
-            if ((double)frequencyDiv2 != f)
+            if (frequencyDiv2 != f)
             {
                 Error.Throw(Source, "SPI frequency calculation failed.");
             }
@@ -83,16 +82,16 @@ namespace RENDANOR.MesSyII.Lib
             }
 
             userData.Add(controller);
-            userData.Add((byte)0); //fixed mode
+            userData.Add(0); //fixed mode
             userData.Add(frequencyDiv2); //auto
             userData.Add((byte)delayCsNs); //auto
             // The chip-select delay is sent twice.
             userData.Add((byte)delayCsNs); //auto
             userData.Add((byte)delayWordsNs); //auto
-            userData.Add((byte)1); //fixed
-            userData.Add((byte)1); //fixed
-            userData.Add((byte)1); //fixed
-            userData.Add((byte)0); //fixed
+            userData.Add(1); //fixed
+            userData.Add(1); //fixed
+            userData.Add(1); //fixed
+            userData.Add(0); //fixed
             Communication.SendReceiveAck("SPI_Configure", userData.ToArray());
         }
 

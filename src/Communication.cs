@@ -110,7 +110,7 @@ namespace RENDANOR.MesSyII.Lib
             var index = BigEndianBitConverter.ToUInt32(rxBuffer, 14);
             // The index is relative to offset 18, and the version field needs 4 bytes. The largest
             // allowed index is 29 - 22 = 7, which reads bytes 25..28.
-            if (index > (uint)(rxBuffer.Length - 22))
+            if (index > rxBuffer.Length - 22)
             {
                 Error.Throw(Source, "Invalid compatibility level index ({0}).", index);
             }
@@ -242,9 +242,7 @@ namespace RENDANOR.MesSyII.Lib
             // Polls with 10 ms sleeps instead of blocking reads, so the timeout is measured here.
             while (TcpSocket.Available < 4)
             {
-                DateTime nowTimestamp = DateTime.Now;
-                TimeSpan dt = nowTimestamp.Subtract(startTimestamp);
-                if (dt.TotalMilliseconds > StreamTimeout)
+                if (DateTime.Now.Subtract(startTimestamp).TotalMilliseconds > StreamTimeout)
                 {
                     Error.Throw(Source, "Timeout on header reception ({0}).",
                         commandSent);
@@ -271,9 +269,7 @@ namespace RENDANOR.MesSyII.Lib
             // Waits for the full body, so the single Read below returns the whole frame.
             while (TcpSocket.Available < rxLength)
             {
-                DateTime nowTimestamp = DateTime.Now;
-                TimeSpan dt = nowTimestamp.Subtract(startTimestamp);
-                if (dt.TotalMilliseconds > StreamTimeout)
+                if (DateTime.Now.Subtract(startTimestamp).TotalMilliseconds > StreamTimeout)
                 {
                     Error.Throw(Source, "Timeout on data reception.");
                 }

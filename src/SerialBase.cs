@@ -60,7 +60,7 @@ namespace RENDANOR.MesSyII.Lib
                 Error.Throw(Source, "Table index is limited to {0}.", maxTableIndex);
             }
             byte controllerIndex = SerialBase.GetControllerIndex(controller);
-            return (byte)(((uint)controllerIndex) | tableIndex);
+            return (byte)(controllerIndex | tableIndex);
         }
     }
 }
